@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         if (!int.TryParse(Val("quality"), out int quality)) throw new ArgumentException("Enter a quality from 1 to 100.");
         bool webp = Choice("imgfmt") == 1; var sb = new System.Text.StringBuilder(); int done = 0;
         foreach (var file in _selectedFiles)
-        try { var item = FileOps.CompressImage(file, outputDir, webp, quality); sb.AppendLine($"{file} → {item.output} ({item.before:N0} → {item.after:N0} bytes)"); done++; }
+        try { var item = FileOps.CompressImage(file, outputDir, webp, quality); sb.AppendLine($"{file} → {item.Dest} ({item.Before:N0} → {item.After:N0} bytes)"); done++; }
         catch (Exception ex) { sb.AppendLine($"FAILED {file}: {ex.Message}"); }
         OutputBox.Text = sb.ToString(); StatusText.Text = $"Compressed {done} of {_selectedFiles.Count} image(s). Originals were kept.";
     }
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
         else if (op == 1)
         { var sb = new System.Text.StringBuilder(); foreach (var file in _selectedFiles) sb.AppendLine($"{file}: {FileOps.SplitPdf(file, outputDir)} page(s)"); OutputBox.Text = sb.ToString(); }
         else
-        { var sb = new System.Text.StringBuilder(); foreach (var file in _selectedFiles) { var item = FileOps.CompressPdf(file, outputDir); sb.AppendLine($"{file} → {item.output} ({item.before:N0} → {item.after:N0} bytes)"); } OutputBox.Text = sb.ToString(); }
+        { var sb = new System.Text.StringBuilder(); foreach (var file in _selectedFiles) { var item = FileOps.CompressPdf(file, outputDir); sb.AppendLine($"{file} → {item.Dest} ({item.Before:N0} → {item.After:N0} bytes)"); } OutputBox.Text = sb.ToString(); }
         // The same note is shown for all three operations.
         StatusText.Text = "PDF tool finished. This recompresses PDF streams. It does not downsample images inside the PDF.";
     }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace QuavoNor;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow()
+    {
+        InitializeComponent();
+    }
+}

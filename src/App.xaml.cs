@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace QuavoNor;
+
+public partial class App : Application
+{
+}

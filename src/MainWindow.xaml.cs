@@ -210,7 +210,7 @@ public partial class MainWindow : Window
     private void Run(Action action)
     {
         // "Completed." appears only when the status line is still empty after the action.
-        try { action(); if (string.IsNullOrWhiteSpace(StatusText.Text)) StatusText.Text = "Completed."; }
+        try { StatusText.Text = ""; action(); if (string.IsNullOrWhiteSpace(StatusText.Text)) StatusText.Text = "Completed."; }
         catch (Exception ex) { StatusText.Text = "Error: " + ex.Message; }
     }
 
@@ -261,12 +261,18 @@ public partial class MainWindow : Window
         foreach (var p in plan)
             if (!string.Equals(p.oldPath, p.newPath, StringComparison.OrdinalIgnoreCase) && File.Exists(p.newPath)) throw new IOException("Destination already exists: " + p.newPath);
         int changed = 0;
-        foreach (var p in plan)
+        try
         {
-            // Paths that differ only in letter case are skipped and not counted.
-            if (string.Equals(p.oldPath, p.newPath, StringComparison.OrdinalIgnoreCase)) continue;
-            File.Move(p.oldPath, p.newPath); changed++;
+            foreach (var p in plan)
+            {
+                // Paths that differ only in letter case are skipped and not counted.
+                if (string.Equals(p.oldPath, p.newPath, StringComparison.OrdinalIgnoreCase)) continue;
+                File.Move(p.oldPath, p.newPath); changed++;
+            }
         }
+        // When a move fails partway, the plan is still recorded, so the files already renamed can be
+        // undone.
+        catch when (changed > 0) { FileOps.SaveUndo(plan); throw; }
         // The whole plan is recorded, including entries that did not move.
         FileOps.SaveUndo(plan);
         OutputBox.Text = $"Rename operation finished.\nFiles renamed: {changed}\n\n" + string.Join(Environment.NewLine, plan.Select(p => Path.GetFileName(p.oldPath) + " → " + Path.GetFileName(p.newPath)));

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -309,7 +308,6 @@ public partial class MainWindow : Window
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("Choose an existing folder.");
         var files = EnumerateFiles(folder).ToList();
         var map = new Dictionary<string, List<string>>();
-        int n = 0;
         foreach (var file in files)
         {
             try
@@ -321,7 +319,6 @@ public partial class MainWindow : Window
                 map[key].Add(file);
             }
             catch { }
-            n++;
         }
         // Only keys shared by two or more files count as duplicates.
         var groups = map.Where(g => g.Value.Count > 1).ToList();
@@ -392,9 +389,9 @@ public partial class MainWindow : Window
         // instead of stopping the run. Fit mode takes the smaller ratio: 4000x3000 into 1280x720
         // gives min(0.32, 0.24) = 0.24, so 960x720.
         var sb = new System.Text.StringBuilder(); int done = 0; foreach (var file in _selectedFiles)
-        try { var bmp = LoadBitmap(file); double factor, targetW, targetH; if (Choice("resizeMode") == 1) { if (percent < 1 || percent > 500) throw new ArgumentException("Percentage must be between 1 and 500."); factor = percent / 100.0; targetW = bmp.PixelWidth * factor; targetH = bmp.PixelHeight * factor; } else { if (width < 1 || height < 1) throw new ArgumentException("Width and height must be positive."); if (Choice("keep") == 0) { factor = Math.Min((double)width / bmp.PixelWidth, (double)height / bmp.PixelHeight); targetW = bmp.PixelWidth * factor; targetH = bmp.PixelHeight * factor; } else { targetW = width; targetH = height; factor = 0; } }
+        try { var bmp = LoadBitmap(file); double factor, targetW, targetH; if (Choice("resizeMode") == 1) { if (percent < 1 || percent > 500) throw new ArgumentException("Percentage must be between 1 and 500."); factor = percent / 100.0; targetW = bmp.PixelWidth * factor; targetH = bmp.PixelHeight * factor; } else { if (width < 1 || height < 1) throw new ArgumentException("Width and height must be positive."); if (Choice("keep") == 0) { factor = Math.Min((double)width / bmp.PixelWidth, (double)height / bmp.PixelHeight); targetW = bmp.PixelWidth * factor; targetH = bmp.PixelHeight * factor; } else { targetW = width; targetH = height; } }
             // Scale factors above 1 enlarge the image.
-            var transformed=new TransformedBitmap(bmp,new System.Windows.Media.ScaleTransform(targetW/bmp.PixelWidth,targetH/bmp.PixelHeight));
+            var transformed=new TransformedBitmap(bmp,new ScaleTransform(targetW/bmp.PixelWidth,targetH/bmp.PixelHeight));
             // Output is always PNG, whatever the input format.
             var outPath = FileOps.UniquePath(outputDir, Path.GetFileNameWithoutExtension(file) + "_resized.png"); SaveBitmap(transformed, outPath, "PNG"); sb.AppendLine($"{file} → {outPath} ({(int)targetW}x{(int)targetH})"); done++;
         }
@@ -404,7 +401,7 @@ public partial class MainWindow : Window
     {
         if (_selectedFiles.Count == 0) throw new InvalidOperationException("Select images first."); string outputDir = Val("outdir"); if (!Directory.Exists(outputDir)) throw new DirectoryNotFoundException("Choose an existing output folder.");
         // This array must match the order of the "format" options.
-        string[] formats = { "PNG", "JPG", "BMP", "GIF", "TIFF" }; string format = formats[Choice("format")]; string ext = format.ToLowerInvariant(); if (format == "JPG") ext = "jpg";
+        string[] formats = { "PNG", "JPG", "BMP", "GIF", "TIFF" }; string format = formats[Choice("format")]; string ext = format.ToLowerInvariant();
         var sb = new System.Text.StringBuilder(); int done = 0;
         foreach (var file in _selectedFiles)
         try { var bmp = LoadBitmap(file); var outPath = FileOps.UniquePath(outputDir, Path.GetFileNameWithoutExtension(file) + "." + ext); SaveBitmap(bmp, outPath, format); sb.AppendLine($"{file} → {outPath}"); done++; }

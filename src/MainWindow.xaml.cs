@@ -357,12 +357,12 @@ public partial class MainWindow : Window
         {
             if (!fa.ContainsKey(key)) { sb.AppendLine("ONLY IN SECOND: " + key); onlyB++; continue; }
             if (!fb.ContainsKey(key)) { sb.AppendLine("ONLY IN FIRST:  " + key); onlyA++; continue; }
-            var a1 = new FileInfo(fa[key]); var a2 = new FileInfo(fb[key]);
-            bool match = a1.Length == a2.Length;
+            var infoA = new FileInfo(fa[key]); var infoB = new FileInfo(fb[key]);
+            bool match = infoA.Length == infoB.Length;
             // Contents are hashed only when the sizes already match. A size difference alone marks
             // a file as different.
             if (match && Choice("deep") == 1) match = HashFile(fa[key]) == HashFile(fb[key]);
-            if (match) same++; else { diff++; sb.AppendLine($"DIFFERENT: {key} (first {a1.Length:N0} bytes; second {a2.Length:N0} bytes)"); }
+            if (match) same++; else { diff++; sb.AppendLine($"DIFFERENT: {key} (first {infoA.Length:N0} bytes; second {infoB.Length:N0} bytes)"); }
         }
         OutputBox.Text = $"First folder: {a}\nSecond folder: {b}\nSame: {same}\nDifferent: {diff}\nOnly in first: {onlyA}\nOnly in second: {onlyB}\n\n{sb}";
         StatusText.Text = "Comparison complete. Files were not modified.";
